@@ -120,7 +120,13 @@ namespace Vybe
 
             core.NavigationStarting += OnNavigationStarting;
             core.NavigationCompleted += OnNavigationCompleted;
-            core.NewWindowRequested += (_, e) => { e.Handled = true; OpenExternal(e.Uri); };
+            // New windows follow the navigation policy: web links go to the browser, other schemes
+            // and local paths only when the user clicked them.
+            core.NewWindowRequested += (_, e) =>
+            {
+                e.Handled = true;
+                if (Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri u) && (u.Scheme is "https" or "http" || e.IsUserInitiated)) OpenExternal(e.Uri);
+            };
             core.WebMessageReceived += OnWebMessage;
             core.ProcessFailed += (_, e) =>
             {

@@ -3,7 +3,8 @@
 // members MainForm uses, under their real names and types. It navigates as the real control
 // does, raising its events later on the UI thread, fetches http(s) pages for real with
 // HttpClient, and shows the current document plainly: its text, with each <a href> a link. It
-// runs no script; it keeps the scripts it is given, and a test plays the page's postMessage.
+// runs no script; it keeps the scripts it is given, and a test plays the page's postMessage
+// and window.open.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -84,10 +85,11 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
-    // Raised only by a page's script, which this stand-in never runs.
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
+        internal CoreWebView2NewWindowRequestedEventArgs(string uri, bool user) { Uri = uri; IsUserInitiated = user; }
         public string Uri { get; }
+        public bool IsUserInitiated { get; }
         public bool Handled { get; set; }
     }
 
@@ -144,6 +146,12 @@ namespace Microsoft.Web.WebView2.Core
         public void ReceiveWebMessage(string source, string webMessageAsJson)
         {
             Later(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(source, webMessageAsJson)));
+        }
+
+        // Stand-in only: what a page's window.open, or a click on a target=_blank link, would raise.
+        public void RequestNewWindow(string uri, bool user)
+        {
+            Later(() => NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(uri, user)));
         }
 
         public void Navigate(string uri) { Start(uri, false); }

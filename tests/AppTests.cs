@@ -182,6 +182,16 @@ namespace Tests
             core.Navigate("https://discord.com/login");
             Settle(form);
             Assert.False(cancelled["https://discord.com/login"]);
+
+            // A new window to a local path opens only when the user clicked it.
+            string[] opened = new[] { "script.sh", "clicked.sh" }.Select(n => Path.Combine(Data, n)).ToArray();
+            foreach (string path in opened) File.WriteAllText(path, "#!/bin/sh\necho > \"$0.ran\"\n");
+            Process.Start("chmod", "+x " + string.Join(" ", opened)).WaitForExit();
+            core.RequestNewWindow(opened[0], false);
+            core.RequestNewWindow(opened[1], true);
+            Pump(() => File.Exists(opened[1] + ".ran"));
+            Thread.Sleep(200);
+            Assert.False(File.Exists(opened[0] + ".ran"));
         }
 
         [Fact]
