@@ -102,7 +102,8 @@ namespace Vybe
                             using (StreamReader reader = new StreamReader(server)) message = reader.ReadToEnd();
                         }
                         // HandleLink touches the form and WebView2, so it is marshaled onto the UI
-                        // thread.
+                        // thread, once the form has the window handle that BeginInvoke needs.
+                        SpinWait.SpinUntil(() => form.IsHandleCreated);
                         form.BeginInvoke((Action)(() => form.HandleLink(message)));
                     }
                     catch (Exception) { Thread.Sleep(500); }
