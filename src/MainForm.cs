@@ -105,7 +105,7 @@ namespace Vybe
                 return;
             }
 
-            Microsoft.Web.WebView2.Core.CoreWebView2 core = web.CoreWebView2;
+            CoreWebView2 core = web.CoreWebView2;
 
             // Tag the user agent so the panel can tell the desktop app apart.
             core.Settings.UserAgent = core.Settings.UserAgent + " VybeWindows/" + Version;
@@ -233,7 +233,7 @@ namespace Vybe
             // The window is raised even when the link is empty, since a second plain launch
             // forwards "" to bring this copy forward.
             if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
-            this.BringToFront(); Activate();
+            BringToFront(); Activate();
             // Links arriving before WebView2 is ready are dropped here.
             if (string.IsNullOrEmpty(link) || web.CoreWebView2 == null) return;
 
